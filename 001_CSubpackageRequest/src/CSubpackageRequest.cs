@@ -189,8 +189,8 @@ namespace CSubpackageRequest
 				lock(mPackage)
 				{
 					// An empty header stops the thread from sending or reading until a new request
-					// is set.
-					mPackage.SetHeader("");
+					// is set; the error ends the load.
+					mPackage.SetHeader(""); mPackage.responseError = "CSubPackageSocket Cancel Download";
 				}
 			}
 			if (mSocket != null)
@@ -318,7 +318,7 @@ namespace CSubpackageRequest
 			// its blank line arrives.
 			if(package.recvFileLength == 0)
 			{
-				string parseString = ParseHeader(package.fileBuffer);
+				string parseString = ParseHeader(package.fileBuffer, package.recvFileOffset);
 				if(string.IsNullOrEmpty(parseString) == false)
 				{
 					package.responseHeader = parseString;
@@ -358,7 +358,7 @@ namespace CSubpackageRequest
 			}
 			return receiveLength;
 		}
-		private string ParseHeader(byte[] headerBytes)
+		private string ParseHeader(byte[] headerBytes, int length)
 		{
 			string parseString = string.Empty;
 			int i = 0;
@@ -387,7 +387,7 @@ namespace CSubpackageRequest
 					break;
 				}
 				parseString += c;
-			} while(headerIsEnd == false && i < headerBytes.Length);
+			} while(headerIsEnd == false && i < length);
 			// With no blank line yet, the header is treated as incomplete and an empty string is
 			// returned, so nothing is shifted.
 			if(headerIsEnd == false)

@@ -63,6 +63,7 @@ public class Game360ChannelAPI : PCChannalBase
                 hWndParent = int.Parse(cs.Split('=')[1]);
             }
         }
+        new Game360MsgHandler(hWndParent);
 
         if(J8SDKInterface.Instance.GetChannelID() == "52210002")
         {
