@@ -209,4 +209,10 @@ function sdk_action.ReplaceBadWordBack360(t) sdk_action.chat = t end");
 		WindowsInput.isQuiting = false;
 		Assert.True(QH360.SDKHelper.released);
 	}
+
+	[Fact]
+	public void WindowEmbeddingWithoutAParentReleases()
+	{
+		new Game360MsgHandler(0).Release();
+	}
 }

@@ -63,12 +63,18 @@ public class SubpackageTests
 	public void RefusesASecondDownloadInFlight()
 	{
 		ManualResetEvent asked = new ManualResetEvent(false);
-		int port = Serve(asked);
+		int port = Serve(asked, "HTTP/1.1 200 OK\r\nContent-Length: 5\r\n\r\nhel", "lo");
 		CSubPackageRequest request = new CSubPackageRequest("127.0.0.1", port);
-		Step(Request(request, port), () => asked.WaitOne(0));
+		IEnumerator first = Request(request, port);
+		Step(first, () => asked.WaitOne(0));
 		Step(Request(request, port));
 		Assert.Equal("param", got);
-		Assert.Contains("Duplicate", request.error);
+		Assert.False(request.isDone);
+		// The refused request leaves the download in flight to end as it would.
+		got = null;
+		Step(first);
+		Assert.Equal("param", got);
+		Assert.Equal("hello", Encoding.ASCII.GetString(request.bytes, 0, request.fileLength));
 		request.Release();
 	}
 

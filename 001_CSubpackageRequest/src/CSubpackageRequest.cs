@@ -172,10 +172,10 @@ namespace CSubpackageRequest
 			lock(mPackage)
 			{
 				// Only one download at a time: a second request while one is sent and unfinished
-				// records an error and is refused.
+				// is logged and refused, and the download in flight goes on.
 				if (mPackage.requestIsSend == true && mPackage.responseIsDone == false)
 				{
-					OnError("CSubPackageSocket Error Duplicate RequestDownload !\n" + mPackage.requestHeader);
+					UnityEngine.Debug.LogError("CSubPackageSocket Error Duplicate RequestDownload !\n" + mPackage.requestHeader);
 					return false;
 				}
 				mPackage.SetHeader(request);
@@ -193,9 +193,10 @@ namespace CSubpackageRequest
 					mPackage.SetHeader(""); mPackage.responseError = "CSubPackageSocket Cancel Download";
 				}
 			}
-			if (mSocket != null)
+			Socket socket = mSocket;
+			if (socket != null)
 			{
-				lock(mSocket)
+				lock(socket)
 				{
 					DisconnectSocket();
 				}
@@ -411,8 +412,16 @@ namespace CSubpackageRequest
 				IPEndPoint ipe = new IPEndPoint(address, port);
 				Socket tempSocket = new Socket(ipe.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 				// Connect throws on failure, which ThreadRunner turns into an error, so later
-				// addresses are not tried.
-				tempSocket.Connect(ipe);
+				// addresses are not tried; the socket is closed first.
+				try
+				{
+					tempSocket.Connect(ipe);
+				}
+				catch
+				{
+					tempSocket.Close();
+					throw;
+				}
 				if (tempSocket.Connected)
 				{
 					return tempSocket;

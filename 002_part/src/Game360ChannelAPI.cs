@@ -80,6 +80,7 @@ public class Game360ChannelAPI : PCChannalBase
 			IntPtr ptr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(token);
 			int sign = GetTokenBuff(ptr, token.Length);
 			token = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(ptr);
+			System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
 			Debug.Log("360云登录返回结果:" + sign);
 		}
         else if (QH360.SDKHelper.GameEngine_Init_f(gkey, 2, QH360.SDKHelper.GetProcessWnd()))

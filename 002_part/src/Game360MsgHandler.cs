@@ -184,7 +184,10 @@ public class Game360MsgHandler
 
     public void Release()
     {
-        thread.Abort();
+        if (thread != null)
+        {
+            thread.Abort();
+        }
         thread = null;
     }
 
