@@ -123,11 +123,11 @@ public class DayNightMgr : MonoBehaviour {
         }
 
         LightmapData[] lightmaps = LightmapSettings.lightmaps;
-        var novelLightingmapData = new LightmapData();
-        novelLightingmapData.lightmapColor = lightmapTex;
-        novelLightingmapData.lightmapDir = lightmaps[0].lightmapDir;
+        var newLightmapData = new LightmapData();
+        newLightmapData.lightmapColor = lightmapTex;
+        newLightmapData.lightmapDir = lightmaps[0].lightmapDir;
 
-        lightmaps[0] = novelLightingmapData;
+        lightmaps[0] = newLightmapData;
         LightmapSettings.lightmaps = lightmaps;
     }
 
