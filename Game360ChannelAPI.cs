@@ -177,8 +177,8 @@ public class Game360ChannelAPI : PCChannalBase
         Debug.Log("请求明文:" + strLogin);
         Debug.Log("请求密文:" + encodeText);
 
-        Dictionary<string, string> headers = new Dictionary<string, string>();
-        headers.Add("data", encodeText);
+        Dictionary<string, string> form = new Dictionary<string, string>();
+        form.Add("data", encodeText);
 
         HttpPost((string result) =>
         {
@@ -196,7 +196,7 @@ public class Game360ChannelAPI : PCChannalBase
 			this.version = ret["version"]?.ToString();
 			this.loginIsNew = ret.ContainsKey("is_new");
 			
-        }, url, headers);
+        }, url, form);
     }
 
     public void LoginOut()
@@ -326,7 +326,7 @@ public class Game360ChannelAPI : PCChannalBase
 	public void ReportingRoleInfo(int playerId, int level, string name, int power, int sex, string partnerName, string profName)
 	{
 		string url = "https://sdk.gateway.example/apip/paySN522S00/sendRole";
-		Dictionary<string,string> tablePay = new Dictionary<string,string>
+		Dictionary<string,string> tableRole = new Dictionary<string,string>
 		{
 			{ "qid", loginUid },
 			{ "server_id", sid },
@@ -340,13 +340,13 @@ public class Game360ChannelAPI : PCChannalBase
             {"rank", "0"}
         };
 
-		string info = MiniJSON.Json.Serialize(tablePay);
+		string info = MiniJSON.Json.Serialize(tableRole);
 		Debug.Log("ReportingRoleInfo 请求明文:" + info);
 		
 		HttpPost((string result) =>
 		{
 			Debug.Log("ReportingRoleInfo res " + result);
-		}, url, tablePay);
+		}, url, tableRole);
 	}
 
 	//线上服务器登录获取sid
@@ -383,7 +383,7 @@ public class Game360ChannelAPI : PCChannalBase
             interFace = "login";
         }
 
-        Dictionary<string, string> tablePay = new Dictionary<string, string>
+        Dictionary<string, string> tableLog = new Dictionary<string, string>
         {
             { "interface", interFace },
             { "gid", "YOUR_360_GAME_ID"},
@@ -400,13 +400,13 @@ public class Game360ChannelAPI : PCChannalBase
             
         };
 
-        string info = MiniJSON.Json.Serialize(tablePay);
+        string info = MiniJSON.Json.Serialize(tableLog);
         Debug.Log("ReportingLog 请求明文:" + info);
         
         HttpPost((string result) =>
         {
             Debug.Log("ReportingLog res " + result);
-        }, url, tablePay);
+        }, url, tableLog);
     }
 
     private int idBadWord = 100;
@@ -461,7 +461,7 @@ public class Game360ChannelAPI : PCChannalBase
 	public void CPSReportingLevel(int level)
 	{
 		string url = "https://sdk.gateway.example/apip/paySN522S00/level";
-		Dictionary<string, string> tablePay = new Dictionary<string, string>
+		Dictionary<string, string> tableLevel = new Dictionary<string, string>
 		{
 			{ "openid", this.loginUid },
 			{ "level", level.ToString() },
@@ -472,7 +472,7 @@ public class Game360ChannelAPI : PCChannalBase
 		HttpPost((string result) =>
 		{
 			Debug.Log("CPSReportingLevel res " + result);
-		}, url , tablePay);
+		}, url , tableLevel);
 	}
 
 	//渠道数据上报
@@ -484,7 +484,7 @@ public class Game360ChannelAPI : PCChannalBase
 		}
 		string url = "https://sdk.gateway.example/apip/paySN522S00/rbl";
 		Debug.Log("CPSReportingDot req " + key);
-		Dictionary<string, string> tablePay = new Dictionary<string, string> {
+		Dictionary<string, string> tableDot = new Dictionary<string, string> {
 			{"key", key},
 			{"openID", this.loginUid},
 			{"openKey", this.gkey},
@@ -494,7 +494,7 @@ public class Game360ChannelAPI : PCChannalBase
 		HttpPost((string result) =>
 		{
 			Debug.Log("CPSReportingDot res " + result);
-		} , url, tablePay);
+		} , url, tableDot);
 
 	}
 }
