@@ -175,8 +175,7 @@ public class Game360MsgHandler
 
         if (bResult || Marshal.GetLastWin32Error() != 0)
         {
-            ptrWnd = IntPtr.Zero;
-            return ptrWnd;
+            return IntPtr.Zero;
         }
 
         return ptrWnd;
